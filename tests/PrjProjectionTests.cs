@@ -85,7 +85,8 @@ namespace LANNOLOR.MapSuite.Core.Tests {
       Assert.False(projection.IsOpen);
       PrjProjection same = new PrjProjection(Clarke1866, Clarke1866);
       same.SetDatumShift(0, 1000, 0);
-      Assert.Equal((123.4, 5.6), (same.ConvertToExternalProjection(123.4, 5.6).X, same.ConvertToExternalProjection(123.4, 5.6).Y));
+      Vertex passed = same.ConvertToExternalProjection(123.4, 5.6);
+      Assert.Equal((123.4, 5.6), (passed.X, passed.Y));
       Assert.ThrowsAny<Exception>(() => new PrjProjection().Open());
     }
   }
