@@ -1,8 +1,6 @@
 namespace LANNOLOR.MapSuite.Core {
   using System;
   using ThinkGeo.MapSuite.Core;
-  using System.Security;
-  using System.Security.Permissions;
   using System.Runtime.InteropServices;
 
   public partial class PrjProjection : ThinkGeo.MapSuite.Core.Projection, IDisposable {
