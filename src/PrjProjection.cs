@@ -114,9 +114,7 @@ namespace LANNOLOR.MapSuite.Core {
     }
 
     private void ReleaseResources() {
-      unsafe {
-        this.DeleteConverters();
-      }
+      this.DeleteConverters();
     }
 
     public string InternalProjectionParametersString {
